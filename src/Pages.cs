@@ -76,7 +76,16 @@ namespace AbyssLauncher
             try { using (var ms = new MemoryStream(data)) return new Bitmap(Image.FromStream(ms)); }
             catch {}
             // fall back to the WPF decoders and re-encode as PNG
-            try
+            try { return DecodeWpf(data); }
+            catch { return null; }
+        }
+
+        /// <summary>
+        /// Kept apart from Decode because a method that names WPF types fails as a whole where
+        /// PresentationCore is missing (Mono), before its first line runs.
+        /// </summary>
+        private static Image DecodeWpf(byte[] data)
+        {
             {
                 using (var ms = new MemoryStream(data))
                 {
@@ -96,7 +105,6 @@ namespace AbyssLauncher
                     }
                 }
             }
-            catch { return null; }
         }
 
         private static Image Thumb(Image img, int size)
