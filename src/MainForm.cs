@@ -280,9 +280,8 @@ namespace AbyssLauncher
             finally
             {
                 launching.Remove(inst.Id);
-                Title.ProgressText = null;
-                Title.Progress = 0;
-                Title.Invalidate();
+                // Queued behind the last progress report, which also comes through BeginInvoke.
+                BeginInvoke((Action)delegate { Title.ProgressText = null; Title.Progress = 0; Title.Invalidate(); });
             }
         }
 
