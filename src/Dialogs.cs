@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.Drawing;
 using System.Threading;
 using System.Windows.Forms;
@@ -131,7 +130,7 @@ namespace AbyssLauncher
                 DeviceCodeInfo info = await Auth.StartDeviceCode(id);
                 code.Text = info.UserCode;
                 Say("Open " + info.VerificationUri + " and enter this code. This window closes by itself when you are done.", false);
-                Process.Start(new ProcessStartInfo(info.VerificationUri) { UseShellExecute = true });
+                InstancePage.Shell(info.VerificationUri);
                 MsTokens tokens = await Auth.WaitForToken(id, info, cancel.Token);
                 McLogin login = await Auth.MinecraftLogin(tokens.Access);
                 Result = Auth.FromLogin(tokens, login);

@@ -129,7 +129,17 @@ namespace AbyssLauncher
         public static void OpenFolder(string path)
         {
             Directory.CreateDirectory(path);
-            Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
+            Shell(path);
+        }
+
+        /// <summary>
+        /// Hands a folder or web address to the desktop shell. Mono on Linux cannot shell-execute
+        /// either (seen: "Cannot find the specified file"), so there it goes to xdg-open itself.
+        /// </summary>
+        internal static void Shell(string target)
+        {
+            if (Environment.OSVersion.Platform == PlatformID.Unix) Process.Start("xdg-open", Launcher.Quote(target));
+            else Process.Start(new ProcessStartInfo(target) { UseShellExecute = true });
         }
 
         internal void Delete()
