@@ -363,6 +363,9 @@ def sign_in(path, form, body, headers):
 
 # ------------------------------------------------------------------ server --
 class Handler(BaseHTTPRequestHandler):
+    # Keep-alive, as the real services do: Mono's HttpClient reuses its connections.
+    protocol_version = "HTTP/1.1"
+
     def log_message(self, fmt, *args):
         sys.stderr.write("%s %s\n" % (self.command, self.path))
 

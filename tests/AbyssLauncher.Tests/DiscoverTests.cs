@@ -105,7 +105,6 @@ namespace AbyssLauncher.Tests
         [Fact]
         public void IconsDecodeAndFailedDownloadsLeaveNoFile()
         {
-            Images.CacheDir = Path.Combine(Paths.Cache, "icons-test");
             ModHit hit = Support.Wait(() => Modrinth.Search("zoom", "mod", "1.21.11", true, "relevance", 0)).Key[0];
             Image icon = Support.Wait(() => Images.Get(hit.IconUrl));
             Assert.NotNull(icon);

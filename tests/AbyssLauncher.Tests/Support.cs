@@ -42,6 +42,8 @@ namespace AbyssLauncher.Tests
                 AppDomain.CurrentDomain.ProcessExit += delegate { try { server.Kill(); } catch { } };
             }
             Environment.SetEnvironmentVariable("ABYSS_MIRROR", Mirror);
+            // As Program.Main does; without it every icon load fails and stays failed.
+            Images.CacheDir = Path.Combine(Paths.Cache, "icons");
         }
 
         public static T Wait<T>(Func<Task<T>> f) { return Task.Run(f).GetAwaiter().GetResult(); }
