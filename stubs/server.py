@@ -14,7 +14,7 @@ setting). It serves:
 The client and loader jars come from stubs/build (stubs/build.sh); all else is generated.
 Usage: server.py [--port N]   (prints "listening on http://127.0.0.1:PORT")
 """
-import hashlib, io, json, struct, sys, threading, time, urllib.parse, uuid, zipfile, zlib
+import hashlib, io, json, os, struct, sys, threading, time, urllib.parse, uuid, zipfile, zlib
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from pathlib import Path
 
@@ -421,11 +421,19 @@ class Handler(BaseHTTPRequestHandler):
         self.reply(404, {"error": "not_found", "path": path})
 
 
+def watch_parent(parent):
+    while os.getppid() == parent:
+        time.sleep(1)
+    os._exit(0)
+
+
 def main():
     port = int(sys.argv[sys.argv.index("--port") + 1]) if "--port" in sys.argv else 0
     build_mojang()
     build_fabric()
     server = ThreadingHTTPServer(("127.0.0.1", port), Handler)
+    # It ends with whatever started it (the start script or the test run), even one that is killed.
+    threading.Thread(target=watch_parent, args=(os.getppid(),), daemon=True).start()
     print("listening on http://127.0.0.1:%d" % server.server_address[1], flush=True)
     server.serve_forever()
 
