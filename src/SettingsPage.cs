@@ -65,6 +65,9 @@ namespace AbyssLauncher
                 App.Settings.Effects = effects.Checked;
                 Fx.Enabled = effects.Checked;
                 App.Settings.Save();
+                // The title bar's logo and the rail's accent bar are drawn by the window itself
+                // only while effects are off, so everything repaints now.
+                App.Invalidate(true);
             };
             foreach (int f in FpsSteps) fps.Items.Add(f + " fps");
             fps.Changed += (s, e) =>

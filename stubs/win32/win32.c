@@ -29,7 +29,7 @@ static Display *open_display(void)
     return display;
 }
 
-/* The top-level window (a child of the root) holding w, which is what Mono's Form.Handle names. */
+/* The top-level window (a child of the root) holding w: Mono's frame around a form. */
 static Window top_level(Display *d, Window w)
 {
     Window root, parent, *children;
@@ -41,6 +41,18 @@ static Window top_level(Display *d, Window w)
         w = parent;
     }
     return 0;
+}
+
+/* Mono's Form.Handle names the client window inside that frame (seen: frame 0x600011, Handle 0x600012). */
+static Window form_handle(Display *d, Window top)
+{
+    Window root, parent, *children, w = top;
+    unsigned int n;
+    if (top && XQueryTree(d, top, &root, &parent, &children, &n)) {
+        if (n > 0) w = children[0];
+        if (children) XFree(children);
+    }
+    return w;
 }
 
 static int pointer(Display *d, Window *child, int *x, int *y)
@@ -86,8 +98,8 @@ uintptr_t WindowFromPoint(POINT p)
     return w;
 }
 
-/* The focused top-level window; with no window manager X says PointerRoot, and then focus
- * follows the pointer, so the top-level window under it is the foreground one. */
+/* The focused form; with no window manager X says PointerRoot, and then focus follows the
+ * pointer, so the form under it is the foreground one. */
 uintptr_t GetForegroundWindow(void)
 {
     Window w = 0, focus, child;
@@ -97,9 +109,9 @@ uintptr_t GetForegroundWindow(void)
     if (d) {
         XGetInputFocus(d, &focus, &revert);
         if (focus == PointerRoot || focus == None) {
-            if (pointer(d, &child, &x, &y)) w = child;
+            if (pointer(d, &child, &x, &y)) w = form_handle(d, child);
         } else {
-            w = top_level(d, focus);
+            w = form_handle(d, top_level(d, focus));
         }
     }
     pthread_mutex_unlock(&lock);
