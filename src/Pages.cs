@@ -75,9 +75,7 @@ namespace AbyssLauncher
             // The new Bitmap copies the pixels so the result outlives the stream.
             try { using (var ms = new MemoryStream(data)) return new Bitmap(Image.FromStream(ms)); }
             catch {}
-            // fall back to the WPF decoders and re-encode as PNG
-            try { return DecodeWpf(data); }
-            catch { return null; }
+            return DecodeWpf(data);
         }
 
         /// <summary>
@@ -86,6 +84,8 @@ namespace AbyssLauncher
         /// </summary>
         private static Image DecodeWpf(byte[] data)
         {
+            // fall back to the WPF decoders and re-encode as PNG
+            try
             {
                 using (var ms = new MemoryStream(data))
                 {
@@ -105,6 +105,7 @@ namespace AbyssLauncher
                     }
                 }
             }
+            catch { return null; }
         }
 
         private static Image Thumb(Image img, int size)
