@@ -14,11 +14,17 @@ namespace AbyssLauncher
             c.Size = new Size(Theme.S(424), Theme.S(56));
             Btn ok = new Btn(okLabel, null, BtnStyle.Danger);
             ok.Click += (s, e) => { DialogResult = DialogResult.OK; Close(); };
+            Footer(this, ok);
+        }
+
+        /// <summary>The dialog's action button in the bottom right corner, with Cancel beside it.</summary>
+        internal static void Footer(Form dialog, Btn ok)
+        {
             Btn cancel = new Btn("Cancel", null, BtnStyle.Secondary);
-            cancel.Click += (s, e) => { DialogResult = DialogResult.Cancel; Close(); };
-            Controls.Add(ok);
-            Controls.Add(cancel);
-            ok.Location = new Point(ClientSize.Width - Theme.S(28) - ok.Width, ClientSize.Height - Theme.S(24) - ok.Height);
+            cancel.Click += (s, e) => { dialog.DialogResult = DialogResult.Cancel; dialog.Close(); };
+            dialog.Controls.Add(ok);
+            dialog.Controls.Add(cancel);
+            ok.Location = new Point(dialog.ClientSize.Width - Theme.S(28) - ok.Width, dialog.ClientSize.Height - Theme.S(24) - ok.Height);
             cancel.Location = new Point(ok.Left - Theme.S(10) - cancel.Width, ok.Top);
         }
     }
@@ -44,12 +50,7 @@ namespace AbyssLauncher
 
             Btn create = new Btn("Create", "\uE710", BtnStyle.Primary);
             create.Click += (s, e) => Create();
-            Btn cancel = new Btn("Cancel", null, BtnStyle.Secondary);
-            cancel.Click += (s, e) => { DialogResult = DialogResult.Cancel; Close(); };
-            Controls.Add(create);
-            Controls.Add(cancel);
-            create.Location = new Point(ClientSize.Width - Theme.S(28) - create.Width, ClientSize.Height - Theme.S(24) - create.Height);
-            cancel.Location = new Point(create.Left - Theme.S(10) - cancel.Width, create.Top);
+            ConfirmDialog.Footer(this, create);
             Shown += (s, e) => LoadVersions();
         }
 

@@ -127,8 +127,7 @@ namespace AbyssLauncher
                 Instance i = inst;
                 Add(new RailItem(null, i, i.Name, delegate { ShowInstance(i); }));
             }
-            RailItem settings = new RailItem("\uE713", null, "Settings", delegate { ShowPage(SettingsView); });
-            Add(settings);
+            Add(new RailItem("\uE713", null, "Settings", delegate { ShowPage(SettingsView); }));
             LayoutRail();
             MarkRail();
         }
