@@ -100,6 +100,10 @@ namespace AbyssLauncher
                 throw new Exception("The download has an unusable file name: " + fname);
             string rel = FolderFor(type) + "/" + fname;
             string dest = Path.Combine(inst.GameDir, FolderFor(type), fname);
+            // The new file is fetched before an older one is retired, so a failed download leaves
+            // the installed mod and the index as they were.
+            if (log != null) log("Downloading " + fname + "...");
+            await Net.Download(Json.Str(primary, "url"), dest);
             // retire an older file of this same mod under a different name
             var index = inst.ContentIndex();
             // The index is copied with ToList because entries are removed from it inside the loop.
@@ -112,10 +116,6 @@ namespace AbyssLauncher
                         if (File.Exists(p)) File.Delete(p);
                     index.Remove(it.Key);
                 }
-            if (log != null) log("Downloading " + fname + "...");
-            await Net.Download(Json.Str(primary, "url"), dest);
-            // The index is saved only after the download returns, so a failed download leaves the
-            // old entries removed but records no new one.
             index[rel] = projectId;
             inst.SaveContentIndex(index);
             // required dependencies, installed as mods

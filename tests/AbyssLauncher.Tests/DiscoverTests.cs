@@ -57,6 +57,14 @@ namespace AbyssLauncher.Tests
             File.WriteAllText(Path.Combine(inst.ModsDir, "lumen-core-0.9.jar.disabled"), "old");
             inst.SaveContentIndex(new Dictionary<string, string> { { "mods/lumen-core-0.9.jar", core } });
 
+            // An update whose download fails keeps the older file and its index entry.
+            OneVersion(core, "lumen-core-1.1.0.jar", delegate
+            {
+                Assert.ThrowsAny<Exception>(() => Support.Wait(() => Modrinth.Install(core, inst, "mod", null, new HashSet<string>())));
+            });
+            Assert.Equal(new[] { "lumen-core-0.9.jar.disabled" }, Directory.GetFiles(inst.ModsDir).Select(Path.GetFileName));
+            Assert.Equal(new[] { "mods/lumen-core-0.9.jar" }, inst.ContentIndex().Keys);
+
             Support.Wait(() => Modrinth.Install(core, inst, "mod", null, new HashSet<string>()));
             Assert.Equal(new[] { "lumen-core-1.1.0.jar" }, Directory.GetFiles(inst.ModsDir).Select(Path.GetFileName));
             Assert.Equal(new[] { "mods/lumen-core-1.1.0.jar" }, inst.ContentIndex().Keys);
@@ -73,7 +81,22 @@ namespace AbyssLauncher.Tests
                 Support.Wait(() => Modrinth.Install("x", Support.NewInstance("1.21.11", "vanilla"), "mod", null, new HashSet<string>())));
             Assert.Contains("Fabric instance", vanilla.Message);
 
-            // A server that names its file "../escape.jar".
+            Instance inst = Support.NewInstance("1.21.11", "fabric");
+            OneVersion("x", "../escape.jar", delegate
+            {
+                Exception bad = Assert.ThrowsAny<Exception>(() =>
+                    Support.Wait(() => Modrinth.Install("x", inst, "mod", null, new HashSet<string>())));
+                Assert.Contains("unusable file name", bad.Message);
+            });
+            Assert.False(File.Exists(Path.Combine(inst.GameDir, "escape.jar")));
+        }
+
+        /// <summary>
+        /// Runs act against a Modrinth that lists one version of the project, with one file of the
+        /// given name, and serves no file at all.
+        /// </summary>
+        static void OneVersion(string projectId, string fileName, Action act)
+        {
             int port = 20000 + new Random().Next(20000);
             using (HttpListener listener = new HttpListener())
             {
@@ -81,24 +104,25 @@ namespace AbyssLauncher.Tests
                 listener.Start();
                 Thread answer = new Thread(delegate()
                 {
-                    HttpListenerContext c = listener.GetContext();
-                    byte[] body = Encoding.UTF8.GetBytes("[{\"project_id\":\"x\",\"version_type\":\"release\",\"dependencies\":[]," +
-                        "\"files\":[{\"primary\":true,\"filename\":\"../escape.jar\",\"url\":\"https://cdn.modrinth.com/x\"}]}]");
-                    c.Response.OutputStream.Write(body, 0, body.Length);
-                    c.Response.Close();
+                    try
+                    {
+                        while (true)
+                        {
+                            HttpListenerContext c = listener.GetContext();
+                            byte[] body = Encoding.UTF8.GetBytes("[{\"project_id\":\"" + projectId + "\",\"version_type\":\"release\",\"dependencies\":[]," +
+                                "\"files\":[{\"primary\":true,\"filename\":\"" + fileName + "\",\"url\":\"https://cdn.modrinth.com/x\"}]}]");
+                            if (c.Request.Url.AbsolutePath.EndsWith("/version")) c.Response.OutputStream.Write(body, 0, body.Length);
+                            else c.Response.StatusCode = 404;
+                            c.Response.Close();
+                        }
+                    }
+                    catch (Exception) { }   // the listener was stopped
                 });
+                answer.IsBackground = true;
                 answer.Start();
                 Environment.SetEnvironmentVariable("ABYSS_MIRROR", "http://127.0.0.1:" + port);
-                try
-                {
-                    Instance inst = Support.NewInstance("1.21.11", "fabric");
-                    Exception bad = Assert.ThrowsAny<Exception>(() =>
-                        Support.Wait(() => Modrinth.Install("x", inst, "mod", null, new HashSet<string>())));
-                    Assert.Contains("unusable file name", bad.Message);
-                    Assert.False(File.Exists(Path.Combine(inst.GameDir, "escape.jar")));
-                }
+                try { act(); }
                 finally { Support.Server(); }
-                answer.Join();
             }
         }
 
