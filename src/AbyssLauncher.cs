@@ -126,6 +126,9 @@ internal class Dropdown : UiControl
         // The menu opens fully transparent and fades in over 140 ms. The IsDisposed check covers a
         // menu closed before the fade ends.
         menu.Opacity = 0;
+        // A fresh menu is made for each click, so each one is disposed once it has closed (after
+        // the item's Click has run).
+        menu.Closed += delegate(object s, ToolStripDropDownClosedEventArgs a) { menu.BeginInvoke((Action)menu.Dispose); };
         menu.Show(this, new Point(0, Height + Theme.S(4)));
         Anim.Run(140, delegate(float k) { if (!menu.IsDisposed) menu.Opacity = k; }, null);
     }

@@ -104,7 +104,7 @@ namespace AbyssLauncher
         {
             var c = new ConfirmDialog("Remove " + DisplayName + "?",
                 "The file is deleted from this instance.", "Remove");
-            if (DarkDialog.Run(app, c) != DialogResult.OK) return;
+            using (c) if (DarkDialog.Run(app, c) != DialogResult.OK) return;
             try
             {
                 File.Delete(Path);

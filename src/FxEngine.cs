@@ -382,17 +382,19 @@ namespace AbyssLauncher
             double elapsed = (Stopwatch.GetTimestamp() - profStart) / (double)Stopwatch.Frequency;
             if (elapsed < 3) return;
             Snapshot s;
-            lock (snapLock) s = snap;
+            // The ambient counts are taken and reset under the lock the ambient loop adds them under.
+            int ambient; double ambientMs;
+            lock (snapLock) { s = snap; ambient = profAmbient; ambientMs = profAmbientMs; profAmbient = 0; profAmbientMs = 0; }
             string line = string.Format("{0:T}  fx {1:0.0} fps, {2:0.00} ms/frame   ambient {3:0.0} fps, {4:0.00} ms/frame   active={5} hover={6}",
                 DateTime.Now, profFrames / elapsed,
                 profFrames > 0 ? profFrameMs / profFrames : 0.0,
-                profAmbient / elapsed,
-                profAmbient > 0 ? profAmbientMs / profAmbient : 0.0,
+                ambient / elapsed,
+                ambient > 0 ? ambientMs / ambient : 0.0,
                 s.Active, s.HoverId);
             try { File.AppendAllText(Path.Combine(Paths.Root, "fx-profile.log"), line + Environment.NewLine); }
             catch { }
-            profFrameMs = profAmbientMs = 0;
-            profFrames = profAmbient = 0;
+            profFrameMs = 0;
+            profFrames = 0;
             profStart = Stopwatch.GetTimestamp();
         }
 
@@ -673,6 +675,7 @@ namespace AbyssLauncher
             g.RotateTransform((t / 14f % 1f) * 360f);
             g.DrawImage(logoSprite, new RectangleF(-sz / 2, -sz / 2, sz, sz));
             g.Transform = m;
+            m.Dispose();
         }
 
         void DrawRail(Graphics g, Snapshot s, float dt)

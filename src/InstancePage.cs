@@ -146,7 +146,7 @@ namespace AbyssLauncher
         {
             ConfirmDialog d = new ConfirmDialog("Delete " + Instance.Name + "?",
                 "Its folder, with worlds, mods and settings, is removed from this computer.", "Delete");
-            if (DarkDialog.Run(App, d) != DialogResult.OK) return;
+            using (d) if (DarkDialog.Run(App, d) != DialogResult.OK) return;
             try
             {
                 Instances.Delete(Instance);

@@ -304,9 +304,12 @@ namespace AbyssLauncher
 
         public void NewInstance()
         {
-            NewInstanceDialog d = new NewInstanceDialog();
-            if (DarkDialog.Run(this, d) != DialogResult.OK) return;
-            Instance inst = Instances.Create(d.InstanceName, d.Version, d.Loader);
+            Instance inst;
+            using (NewInstanceDialog d = new NewInstanceDialog())
+            {
+                if (DarkDialog.Run(this, d) != DialogResult.OK) return;
+                inst = Instances.Create(d.InstanceName, d.Version, d.Loader);
+            }
             RefreshAll();
             ShowInstance(inst);
         }

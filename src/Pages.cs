@@ -48,7 +48,7 @@ namespace AbyssLauncher
                     // Copying into a new Bitmap detaches the image from the MemoryStream; GDI+
                     // needs the source stream kept open for the life of an Image made by
                     // FromStream, and this one is disposed on leaving the using.
-                    using (var ms = new MemoryStream(cached)) return new Bitmap(Image.FromStream(ms));
+                    using (var ms = new MemoryStream(cached)) using (var src = Image.FromStream(ms)) return new Bitmap(src);
                 }
                 // A network or HTTP failure throws here and is absorbed by the outer catch, so
                 // callers see a null image rather than an exception.
@@ -59,6 +59,7 @@ namespace AbyssLauncher
                 // Every downloaded image is stretched to 128x128 regardless of aspect ratio, and
                 // only this thumbnail is kept and written to disk.
                 Image thumb = Thumb(img, 128);
+                img.Dispose();
                 // Failing to write the cache file is ignored; the thumbnail is still returned and
                 // the next run simply downloads again.
                 try { Directory.CreateDirectory(CacheDir); thumb.Save(file, System.Drawing.Imaging.ImageFormat.Png); } catch { }
@@ -73,7 +74,7 @@ namespace AbyssLauncher
         private static Image Decode(byte[] data)
         {
             // The new Bitmap copies the pixels so the result outlives the stream.
-            try { using (var ms = new MemoryStream(data)) return new Bitmap(Image.FromStream(ms)); }
+            try { using (var ms = new MemoryStream(data)) using (var src = Image.FromStream(ms)) return new Bitmap(src); }
             catch {}
             return DecodeWpf(data);
         }
@@ -101,7 +102,7 @@ namespace AbyssLauncher
                         // Position must be reset to 0 before reading back, or FromStream would
                         // start at the end of the PNG just written.
                         enc.Save(outMs); outMs.Position = 0;
-                        return new Bitmap(Image.FromStream(outMs));
+                        using (var src = Image.FromStream(outMs)) return new Bitmap(src);
                     }
                 }
             }
@@ -271,6 +272,13 @@ namespace AbyssLauncher
             if (watermark != null) { watermark.Dispose(); watermark = null; }   // rebuild backdrop to fit
         }
 
+        protected override void Dispose(bool disposing)
+        {
+            // Home disposes and rebuilds the hero on every resize; its watermark goes with it.
+            if (disposing && watermark != null) { watermark.Dispose(); watermark = null; }
+            base.Dispose(disposing);
+        }
+
         protected override void Draw(Graphics g)
         {
             RectangleF r = Bounds0;
@@ -301,6 +309,7 @@ namespace AbyssLauncher
                 g.DrawImageUnscaled(watermark, (int)(r.Right - watermark.Width * 0.82f),
                                                (int)(r.Y + (r.Height - watermark.Height) / 2f));
                 g.Clip = prev;
+                prev.Dispose();
 
                 // The brush rectangle is one pixel taller each way so the top and bottom stroke
                 // pixels fall inside the gradient range.

@@ -240,7 +240,8 @@ namespace AbyssLauncher
         void AddMicrosoft()
         {
             var d = new MicrosoftSignInDialog(App.Settings);
-            var r = DarkDialog.Run(App, d);
+            DialogResult r;
+            using (d) r = DarkDialog.Run(App, d);
             if (r == DialogResult.OK && d.Result != null)
             {
                 var fresh = d.Result;
@@ -263,7 +264,7 @@ namespace AbyssLauncher
         {
             var c = new ConfirmDialog("Remove " + acc.Name + "?",
                 "This signs the account out of the launcher. You can add it again any time.", "Remove");
-            if (DarkDialog.Run(App, c) != DialogResult.OK) return;
+            using (c) if (DarkDialog.Run(App, c) != DialogResult.OK) return;
             App.Settings.Accounts.Remove(acc);
             // Removing the account that is playing falls back to the offline name.
             if (App.Settings.ActiveAccount == acc.Id) App.Settings.ActiveAccount = "";
