@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Net.Http;
 using System.Text;
+using System.Net.Http.Headers;
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace AbyssLauncher
 {
@@ -23,7 +25,7 @@ namespace AbyssLauncher
 
         public static long NowSeconds() { return DateTimeOffset.UtcNow.ToUnixTimeSeconds(); }
 
-        private static async global::System.Threading.Tasks.Task<Dictionary<string, object>> Send(HttpRequestMessage req)
+        private static async Task<Dictionary<string, object>> Send(HttpRequestMessage req)
         {
             using (HttpResponseMessage resp = await Net.Http.SendAsync(req))
             {
@@ -41,7 +43,7 @@ namespace AbyssLauncher
             }
         }
 
-        private static global::System.Threading.Tasks.Task<Dictionary<string, object>> PostForm(string url, params string[] pairs)
+        private static Task<Dictionary<string, object>> PostForm(string url, params string[] pairs)
         {
             List<KeyValuePair<string, string>> list = new List<KeyValuePair<string, string>>();
             // Pairs are read as key, value, key, value. A trailing odd item is ignored.
@@ -49,7 +51,7 @@ namespace AbyssLauncher
             return Send(new HttpRequestMessage(HttpMethod.Post, url) { Content = new FormUrlEncodedContent(list) });
         }
 
-        private static global::System.Threading.Tasks.Task<Dictionary<string, object>> PostJson(string url, object body, bool xbox)
+        private static Task<Dictionary<string, object>> PostJson(string url, object body, bool xbox)
         {
             HttpRequestMessage req = new HttpRequestMessage(HttpMethod.Post, url);
             req.Content = new StringContent(Json.Write(body), Encoding.UTF8, "application/json");
@@ -77,7 +79,7 @@ namespace AbyssLauncher
         }
 
         /// <summary>Step 1: Microsoft hands back a short code to type in.</summary>
-        public static async global::System.Threading.Tasks.Task<DeviceCodeInfo> StartDeviceCode(string clientId)
+        public static async Task<DeviceCodeInfo> StartDeviceCode(string clientId)
         {
             Dictionary<string, object> j;
             try
@@ -104,7 +106,7 @@ namespace AbyssLauncher
         }
 
         /// <summary>Step 2: wait until the user has typed the code in and come back.</summary>
-        public static async global::System.Threading.Tasks.Task<MsTokens> WaitForToken(string clientId, DeviceCodeInfo info, CancellationToken ct)
+        public static async Task<MsTokens> WaitForToken(string clientId, DeviceCodeInfo info, CancellationToken ct)
         {
             DateTime deadline = DateTime.UtcNow.AddSeconds(info.ExpiresIn);
             // Polling more often than every two seconds is never done, even if the server sends a
@@ -114,7 +116,7 @@ namespace AbyssLauncher
             {
                 // The delay comes before the first poll, since the user cannot have entered the
                 // code yet. Cancelling ct throws out of the delay and ends the wait.
-                await global::System.Threading.Tasks.Task.Delay(wait * 1000, ct);
+                await Task.Delay(wait * 1000, ct);
                 try
                 {
                     Dictionary<string, object> j = await PostForm(TokenUrl,
@@ -147,7 +149,7 @@ namespace AbyssLauncher
             throw new AuthException("The code ran out. Start again to get a new one.");
         }
 
-        private static async global::System.Threading.Tasks.Task<MsTokens> RefreshMicrosoft(string clientId, string refreshToken)
+        private static async Task<MsTokens> RefreshMicrosoft(string clientId, string refreshToken)
         {
             try
             {
@@ -183,25 +185,25 @@ namespace AbyssLauncher
         }
 
         /// <summary>Step 3: Microsoft token -&gt; Xbox -&gt; XSTS -&gt; Minecraft -&gt; profile.</summary>
-        public static async global::System.Threading.Tasks.Task<McLogin> MinecraftLogin(string msAccessToken)
+        public static async Task<McLogin> MinecraftLogin(string msAccessToken)
         {
             // Xbox Live.
-            Dictionary<string, object> body0 = new Dictionary<string, object>();
-            body0["AuthMethod"] = "RPS";
-            body0["SiteName"] = "user.auth.xboxlive.com";
+            Dictionary<string, object> xblProps = new Dictionary<string, object>();
+            xblProps["AuthMethod"] = "RPS";
+            xblProps["SiteName"] = "user.auth.xboxlive.com";
             // The RPS ticket needs the "d=" prefix in front of the Microsoft access token.
-            body0["RpsTicket"] = "d=" + msAccessToken;
+            xblProps["RpsTicket"] = "d=" + msAccessToken;
             Dictionary<string, object> body = new Dictionary<string, object>();
-            body["Properties"] = body0;
+            body["Properties"] = xblProps;
             body["RelyingParty"] = "http://auth.xboxlive.com";
             body["TokenType"] = "JWT";
 
-            Dictionary<string, object> x1;
-            try { x1 = await PostJson("https://user.auth.xboxlive.com/user/authenticate", body, true); }
+            Dictionary<string, object> xblReply;
+            try { xblReply = await PostJson("https://user.auth.xboxlive.com/user/authenticate", body, true); }
             catch (AuthHttpException e) { throw new AuthException("Xbox Live sign-in failed (" + e.Status + ")."); }
 
-            string xblToken = Json.Str(x1, "Token");
-            object[] xui = Json.List(Json.Child(x1, "DisplayClaims"), "xui");
+            string xblToken = Json.Str(xblReply, "Token");
+            object[] xui = Json.List(Json.Child(xblReply, "DisplayClaims"), "xui");
             // uhs is the user hash. It is needed later to build the Minecraft identity token, so
             // its absence is treated as a bad reply.
             string uhs = xui.Length > 0 ? Json.Str(Json.Obj(xui[0]), "uhs") : null;
@@ -209,19 +211,19 @@ namespace AbyssLauncher
                 throw new AuthException("Xbox Live sent back an unexpected reply.");
 
             // XSTS, scoped to Minecraft.
-            Dictionary<string, object> p0 = new Dictionary<string, object>();
-            p0["SandboxId"] = "RETAIL";
-            p0["UserTokens"] = new object[] { xblToken };
+            Dictionary<string, object> xstsProps = new Dictionary<string, object>();
+            xstsProps["SandboxId"] = "RETAIL";
+            xstsProps["UserTokens"] = new object[] { xblToken };
             Dictionary<string, object> xsts = new Dictionary<string, object>();
-            xsts["Properties"] = p0;
+            xsts["Properties"] = xstsProps;
             xsts["RelyingParty"] = "rp://api.minecraftservices.com/";
             xsts["TokenType"] = "JWT";
 
-            Dictionary<string, object> x2;
-            try { x2 = await PostJson("https://xsts.auth.xboxlive.com/xsts/authorize", xsts, true); }
+            Dictionary<string, object> xstsReply;
+            try { xstsReply = await PostJson("https://xsts.auth.xboxlive.com/xsts/authorize", xsts, true); }
             catch (AuthHttpException e) { throw new AuthException(XstsMessage(e)); }
 
-            string xstsToken = Json.Str(x2, "Token");
+            string xstsToken = Json.Str(xstsReply, "Token");
 
             // Minecraft.
             Dictionary<string, object> mcBody = new Dictionary<string, object>();
@@ -247,7 +249,7 @@ namespace AbyssLauncher
 
             // Profile.
             HttpRequestMessage req = new HttpRequestMessage(HttpMethod.Get, "https://api.minecraftservices.com/minecraft/profile");
-            req.Headers.Authorization = new global::System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", mcToken);
+            req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", mcToken);
             Dictionary<string, object> profile;
             try { profile = await Send(req); }
             catch (AuthHttpException e)
@@ -283,7 +285,7 @@ namespace AbyssLauncher
         }
 
         /// <summary>Hand back a Minecraft token, refreshing the sign-in quietly if needed.</summary>
-        public static async global::System.Threading.Tasks.Task<string> EnsureToken(Account a, AppSettings settings)
+        public static async Task<string> EnsureToken(Account a, AppSettings settings)
         {
             // The cached token is reused only while it has more than five minutes left, so a
             // launch that starts just before expiry does not hand the game a token that dies
