@@ -129,7 +129,7 @@ namespace AbyssLauncher
             // Each call takes a new generation number; after the awaits, a result or error is
             // shown only if no later search has started, so a slow earlier request cannot
             // overwrite newer results.
-            int give = ++generation;
+            int gen = ++generation;
             ShowMessage("Loading...");
 
             // Types is indexed by the tab position, so its order must match the tab labels in the
@@ -147,7 +147,7 @@ namespace AbyssLauncher
                 var installed = Target != null ? await ContentScan.Installed(Target) : new HashSet<string>();
                 // Checked only after both awaits finish, because either await can be overtaken by
                 // a newer search triggered from typing, paging or a tab change.
-                if (give != generation) return;
+                if (gen != generation) return;
 
                 // Ceiling division by the page size of 20, never below 1: 0 hits gives 1 page, 20
                 // gives 1, 21 gives 2.
@@ -159,7 +159,7 @@ namespace AbyssLauncher
             }
             catch (Exception ex)
             {
-                if (give == generation) ShowMessage("Could not reach Modrinth: " + ex.Message);
+                if (gen == generation) ShowMessage("Could not reach Modrinth: " + ex.Message);
             }
         }
 

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using System.Drawing.Printing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -62,7 +62,7 @@ namespace AbyssLauncher
                 img.Dispose();
                 // Failing to write the cache file is ignored; the thumbnail is still returned and
                 // the next run simply downloads again.
-                try { Directory.CreateDirectory(CacheDir); thumb.Save(file, System.Drawing.Imaging.ImageFormat.Png); } catch { }
+                try { Directory.CreateDirectory(CacheDir); thumb.Save(file, ImageFormat.Png); } catch { }
                 return thumb;
             }
             catch { return null; }
@@ -335,19 +335,19 @@ namespace AbyssLauncher
         {
             // A minimum of 16 px keeps the bitmap valid when the card is tiny or not yet sized.
             size = Math.Max(16, size);
-            var src = new Bitmap(size, size, System.Drawing.Imaging.PixelFormat.Format32bppPArgb);
+            var src = new Bitmap(size, size, PixelFormat.Format32bppPArgb);
             using (Graphics sg = Graphics.FromImage(src))
             {
                 sg.SmoothingMode = SmoothingMode.AntiAlias;
                 Logo.DrawMark(sg, new RectangleF(0, 0, size, size), false);        // fully opaque
             }
-            var soft = new Bitmap(size, size, System.Drawing.Imaging.PixelFormat.Format32bppPArgb);
+            var soft = new Bitmap(size, size, PixelFormat.Format32bppPArgb);
             using (Graphics fg = Graphics.FromImage(soft))
-            using (var ia = new System.Drawing.Imaging.ImageAttributes())
+            using (var ia = new ImageAttributes())
             {
                 // Matrix33 scales alpha only, so every pixel of the opaque mark keeps its colour
                 // at about 16% opacity.
-                var cm = new System.Drawing.Imaging.ColorMatrix { Matrix33 = 0.16f };     // ~16% opacity overall
+                var cm = new ColorMatrix { Matrix33 = 0.16f };     // ~16% opacity overall
                 ia.SetColorMatrix(cm);
                 fg.DrawImage(src, new Rectangle(0, 0, size, size), 0, 0, size, size, GraphicsUnit.Pixel, ia);
             }
@@ -433,10 +433,10 @@ namespace AbyssLauncher
         protected override void Draw(Graphics g)
         {
             Theme.FillCard(g, Bounds0, Theme.S(16), Theme.Surface, hover);
-            float cover = Theme.S(14);                       // icon margin
+            float margin = Theme.S(14);                       // icon margin
             // The icon is square and as wide as the tile minus margins, so its height follows the
             // width, not the tile height.
-            RectangleF iconRect = new RectangleF(cover, cover, Width - cover * 2, Width - cover * 2);
+            RectangleF iconRect = new RectangleF(margin, margin, Width - margin * 2, Width - margin * 2);
             Theme.DrawInstanceIcon(g, inst, iconRect, Theme.S(14));
             if (app.IsRunning(inst))
             {
@@ -445,8 +445,8 @@ namespace AbyssLauncher
                 Theme.DrawText(g, "Playing", Theme.Font(9f, true), Theme.Success, runBadge, StringAlignment.Center, StringAlignment.Center);
             }
             // labels sit just below the icon
-            Theme.DrawText(g, inst.Name, Theme.Font(11.5f, true), Theme.Text, new RectangleF(cover, iconRect.Bottom + Theme.S(10), Width - cover * 2, Theme.S(24)), StringAlignment.Near, StringAlignment.Center);
-            Theme.DrawText(g, inst.LoaderLabel + " " + inst.Version, Theme.Font(9.5f, false), Theme.Dim, new RectangleF(cover, iconRect.Bottom + Theme.S(34), Width - cover * 2, Theme.S(20)), StringAlignment.Near, StringAlignment.Center);
+            Theme.DrawText(g, inst.Name, Theme.Font(11.5f, true), Theme.Text, new RectangleF(margin, iconRect.Bottom + Theme.S(10), Width - margin * 2, Theme.S(24)), StringAlignment.Near, StringAlignment.Center);
+            Theme.DrawText(g, inst.LoaderLabel + " " + inst.Version, Theme.Font(9.5f, false), Theme.Dim, new RectangleF(margin, iconRect.Bottom + Theme.S(34), Width - margin * 2, Theme.S(20)), StringAlignment.Near, StringAlignment.Center);
         }
     }
 
