@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Threading;
 using System.Windows.Forms;
@@ -62,7 +63,7 @@ namespace AbyssLauncher
         {
             try
             {
-                System.Collections.Generic.List<string> ids = await Launcher.Releases();
+                List<string> ids = await Launcher.Releases();
                 if (IsDisposed) return;
                 version.Items.AddRange(ids);
                 version.SetSilently(Math.Max(0, ids.IndexOf("1.21.11")));

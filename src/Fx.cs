@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
+using System.Drawing.Imaging;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
 namespace AbyssLauncher
@@ -95,23 +97,23 @@ namespace AbyssLauncher
 
         IntPtr memDc, dib, dibOld;
 
-        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential)]
+        [StructLayout(LayoutKind.Sequential)]
         struct BMIH { public int Size,Width,Height; public short Planes,BitCount; public int Compression,SizeImage,XPels,YPels,ClrUsed,ClrImportant; }
-        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential)]
+        [StructLayout(LayoutKind.Sequential)]
         struct PT { public int X, Y; public PT(int x,int y){X=x;Y=y;} }
-        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential)]
+        [StructLayout(LayoutKind.Sequential)]
         struct SZ { public int W, H; public SZ(int w,int h){W=w;H=h;} }
-        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential, Pack=1)]
+        [StructLayout(LayoutKind.Sequential, Pack=1)]
         struct BLEND { public byte Op,Flags,Alpha,Format; }
 
-        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        [DllImport("user32.dll")]
         static extern bool UpdateLayeredWindow(IntPtr h, IntPtr dst, ref PT pos, ref SZ size,
             IntPtr src, ref PT srcPos, int key, ref BLEND blend, int flags);
-        [System.Runtime.InteropServices.DllImport("gdi32.dll")] static extern IntPtr CreateCompatibleDC(IntPtr dc);
-        [System.Runtime.InteropServices.DllImport("gdi32.dll")] static extern bool   DeleteDC(IntPtr dc);
-        [System.Runtime.InteropServices.DllImport("gdi32.dll")] static extern IntPtr SelectObject(IntPtr dc, IntPtr o);
-        [System.Runtime.InteropServices.DllImport("gdi32.dll")] static extern bool   DeleteObject(IntPtr o);
-        [System.Runtime.InteropServices.DllImport("gdi32.dll")]
+        [DllImport("gdi32.dll")] static extern IntPtr CreateCompatibleDC(IntPtr dc);
+        [DllImport("gdi32.dll")] static extern bool   DeleteDC(IntPtr dc);
+        [DllImport("gdi32.dll")] static extern IntPtr SelectObject(IntPtr dc, IntPtr o);
+        [DllImport("gdi32.dll")] static extern bool   DeleteObject(IntPtr o);
+        [DllImport("gdi32.dll")]
         static extern IntPtr CreateDIBSection(IntPtr dc, ref BMIH bmi, uint usage, out IntPtr bits, IntPtr section, uint offset);
 
         public void Ensure(int w, int h)
@@ -121,7 +123,7 @@ namespace AbyssLauncher
             Release();
 
             var bmi = new BMIH();
-            bmi.Size     = System.Runtime.InteropServices.Marshal.SizeOf(typeof(BMIH));
+            bmi.Size     = Marshal.SizeOf(typeof(BMIH));
             bmi.Width    =  w;
             bmi.Height   = -h;                     // negative height: top-down, row 0 first
             bmi.Planes   = 1;
@@ -136,7 +138,7 @@ namespace AbyssLauncher
             Bits   = bits;
 
             // Premultiplied ARGB over the DIB itself, so GDI+ writes straight into it.
-            Frame = new Bitmap(w, h, w * 4, System.Drawing.Imaging.PixelFormat.Format32bppPArgb, bits);
+            Frame = new Bitmap(w, h, w * 4, PixelFormat.Format32bppPArgb, bits);
         }
 
         public void Push(int x, int y)
