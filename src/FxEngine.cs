@@ -66,7 +66,7 @@ namespace AbyssLauncher
         float railH, railVel;
 
         static readonly Color[] Tints = {
-            Color.FromArgb(77, 184, 255), Color.FromArgb(120, 225, 255),
+            Theme.Accent, Color.FromArgb(120, 225, 255),
             Color.FromArgb(225, 240, 255), Color.FromArgb(140, 120, 255)
         };
         static readonly int[] Sizes = { 10, 16, 24, 34 };
@@ -996,9 +996,9 @@ namespace AbyssLauncher
             Color[] bc = { Color.FromArgb(60, 150, 255), Color.FromArgb(40, 90, 220), Color.FromArgb(120, 90, 255) };
             for (int i = 0; i < 3; i++) blobSprites[i] = Glow(128, bc[i], 0.20f, false);
 
-            cursorSprite = Glow(Theme.S(200), Color.FromArgb(77, 184, 255), 0.17f, false);
+            cursorSprite = Glow(Theme.S(200), Theme.Accent, 0.17f, false);
             popSprite = Glow(128, Color.FromArgb(150, 220, 255), 0.9f, false);
-            logoGlow = Glow(Theme.S(54), Color.FromArgb(77, 184, 255), 0.55f, false);
+            logoGlow = Glow(Theme.S(54), Theme.Accent, 0.55f, false);
 
             int ls = Theme.S(30) * 2;
             logoSprite = new Bitmap(ls, ls, PixelFormat.Format32bppPArgb);

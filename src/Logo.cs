@@ -110,8 +110,8 @@ namespace AbyssLauncher
                 using (var bg = new LinearGradientBrush(r, Color.FromArgb(24, 34, 58),
                                                         Color.FromArgb(8, 11, 20), 70f))
                     g.FillPath(bg, path);
-                using (var shine = new LinearGradientBrush(r, Color.FromArgb(55, 77, 184, 255),
-                                                           Color.FromArgb(0, 77, 184, 255), 90f))
+                using (var shine = new LinearGradientBrush(r, Color.FromArgb(55, Mid),
+                                                           Color.FromArgb(0, Mid), 90f))
                     g.FillPath(shine, path);
                 using (var pen = new Pen(Color.FromArgb(70, 120, 200, 255), Math.Max(1f, r.Width / 128f)))
                     g.DrawPath(pen, path);
