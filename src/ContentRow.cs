@@ -141,12 +141,11 @@ namespace AbyssLauncher
                 g.DrawLine(p, Theme.S(16), Height - 1, Width - Theme.S(16), Height - 1);
 
             float sz = Theme.S(40);
-            var img = icon;
             var box = new RectangleF(Theme.S(16), (Height - sz) / 2f, sz, sz);
             if (BuiltIn)
                 Logo.DrawTile(g, box);
             else
-                Theme.DrawIcon(g, img, DisplayName, box, Theme.S(10));
+                Theme.DrawIcon(g, icon, DisplayName, box, Theme.S(10));
 
             // This reads Path rather than the switch, so the text follows the file even after a
             // failed rename.

@@ -32,8 +32,7 @@ namespace AbyssLauncher
                 + "&query=" + Esc(query ?? "") + "&facets=" + Esc("[" + string.Join(",", facets) + "]");
             var obj = Json.Obj(await Net.GetJson(url));
             var hits = new List<ModHit>();
-            var rawHits = Json.List(obj, "hits");
-            foreach (var h in rawHits)
+            foreach (var h in Json.List(obj, "hits"))
             {
                 var d = Json.Obj(h);
                 var m = new ModHit();

@@ -129,7 +129,7 @@ namespace AbyssLauncher
             // The card height leaves room below the rows for the add button, the offline name
             // field and the app ID field.
             var acct = Section(c, "Account", pad, ref y, w, addY + Theme.S(150 + 158));
-            var intro = acct.Put<Caption>(new Caption(
+            var intro = acct.Put(new Caption(
                 "Pick who plays. A Microsoft account can join online servers; the offline name cannot."),
                 Theme.S(22), Theme.S(40));
             intro.FontSize = 9.5f;
@@ -156,30 +156,30 @@ namespace AbyssLauncher
             off.SetBounds(Theme.S(22), ry, rowsW, rowH - Theme.S(8));
             acct.Controls.Add(off);
 
-            var add = acct.Put<Btn>(new Btn("Add Microsoft account", "\uE710", BtnStyle.Primary),
+            var add = acct.Put(new Btn("Add Microsoft account", "\uE710", BtnStyle.Primary),
                 Theme.S(22), addY + Theme.S(16));
             add.Click += (s, e) => AddMicrosoft();
-            var un = acct.Put<Caption>(new Caption("Offline name"), Theme.S(22), addY + Theme.S(72));
+            var un = acct.Put(new Caption("Offline name"), Theme.S(22), addY + Theme.S(72));
             un.FontSize = 9.5f;
             un.Width = rowsW;
-            acct.Put<TextInput>(user, Theme.S(22), addY + Theme.S(96)).Width =
+            acct.Put(user, Theme.S(22), addY + Theme.S(96)).Width =
                 Math.Min(Theme.S(360), rowsW);
-            acct.Put<Caption>(userNote, Theme.S(22), addY + Theme.S(144)).Width = rowsW;
+            acct.Put(userNote, Theme.S(22), addY + Theme.S(144)).Width = rowsW;
             userNote.Height = Theme.S(36);
-            var cl = acct.Put<Caption>(new Caption("Microsoft sign-in app ID"), Theme.S(22), addY + Theme.S(194));
+            var cl = acct.Put(new Caption("Microsoft sign-in app ID"), Theme.S(22), addY + Theme.S(194));
             cl.FontSize = 9.5f;
             cl.Width = rowsW;
-            acct.Put<TextInput>(clientId, Theme.S(22), addY + Theme.S(218)).Width =
+            acct.Put(clientId, Theme.S(22), addY + Theme.S(218)).Width =
                 Math.Min(Theme.S(520), rowsW);
-            acct.Put<Caption>(clientNote, Theme.S(22), addY + Theme.S(264)).Width = rowsW;
+            acct.Put(clientNote, Theme.S(22), addY + Theme.S(264)).Width = rowsW;
 
             var jr = Section(c, "Java and memory", pad, ref y, w, Theme.S(214));
-            var jLabel = jr.Put<Caption>(new Caption(
+            var jLabel = jr.Put(new Caption(
                 "Java to run the game with (Minecraft 1.21 needs Java 21 or newer)"), Theme.S(22), Theme.S(54));
             jLabel.FontSize = 9.5f;
             jLabel.Width = w - Theme.S(44);
-            jr.Put<TextInput>(java, Theme.S(22), Theme.S(80)).Width = w - Theme.S(44) - Theme.S(110);
-            var browse = jr.Put<Btn>(new Btn("Browse", "\uE8B7", BtnStyle.Secondary),
+            jr.Put(java, Theme.S(22), Theme.S(80)).Width = w - Theme.S(44) - Theme.S(110);
+            var browse = jr.Put(new Btn("Browse", "\uE8B7", BtnStyle.Secondary),
                 w - Theme.S(22) - Theme.S(100), Theme.S(81));
             browse.Click += (s, e) =>
             {
@@ -190,41 +190,41 @@ namespace AbyssLauncher
                     if (fd.ShowDialog(this) == DialogResult.OK) java.Text = fd.FileName;
                 }
             };
-            var rl = jr.Put<Caption>(new Caption("Default memory for instances"), Theme.S(22), Theme.S(136));
+            var rl = jr.Put(new Caption("Default memory for instances"), Theme.S(22), Theme.S(136));
             rl.FontSize = 9.5f;
             rl.Width = w - Theme.S(44);
-            jr.Put<Dropdown>(ram, Theme.S(22), Theme.S(160)).Width = Theme.S(180);
+            jr.Put(ram, Theme.S(22), Theme.S(160)).Width = Theme.S(180);
 
             var ar = Section(c, "Appearance", pad, ref y, w, Theme.S(166));
-            ar.Put<Toggle>(effects, Theme.S(22), Theme.S(62));
-            var el = ar.Put<Caption>(new Caption(
+            ar.Put(effects, Theme.S(22), Theme.S(62));
+            var el = ar.Put(new Caption(
                 "Ambient lighting, floating particles, cursor glow and blue hover glow"),
                 Theme.S(72), Theme.S(62));
             el.FontSize = 10;
             el.Color = Theme.Text;
             el.Width = w - Theme.S(100);
-            var fl = ar.Put<Caption>(new Caption("Effects frame rate"), Theme.S(22), Theme.S(100));
+            var fl = ar.Put(new Caption("Effects frame rate"), Theme.S(22), Theme.S(100));
             fl.FontSize = 9.5f;
             fl.Width = w - Theme.S(44);
-            ar.Put<Dropdown>(fps, Theme.S(22), Theme.S(122)).Width = Theme.S(180);
+            ar.Put(fps, Theme.S(22), Theme.S(122)).Width = Theme.S(180);
 
             var folders = Section(c, "Folders", pad, ref y, w, Theme.S(116));
-            var open = folders.Put<Btn>(new Btn("Open launcher folder", "\uE8B7", BtnStyle.Secondary),
+            var open = folders.Put(new Btn("Open launcher folder", "\uE8B7", BtnStyle.Secondary),
                 Theme.S(22), Theme.S(58));
             open.Click += (s, e) => InstancePage.OpenFolder(Paths.Root);
-            var open2 = folders.Put<Btn>(new Btn("Open instances folder", "\uE8B7", BtnStyle.Secondary),
+            var open2 = folders.Put(new Btn("Open instances folder", "\uE8B7", BtnStyle.Secondary),
                 open.Right + Theme.S(10), Theme.S(58));
             open2.Click += (s, e) => InstancePage.OpenFolder(Paths.Instances);
 
             var about = Section(c, "About", pad, ref y, w, Theme.S(150));
-            var logo = about.Put<LogoView>(new LogoView(), Theme.S(22), Theme.S(54));
+            var logo = about.Put(new LogoView(), Theme.S(22), Theme.S(54));
             logo.Size = new Size(Theme.S(72), Theme.S(72));
-            var line = about.Put<Caption>(new Caption(
+            var line = about.Put(new Caption(
                 "Abyss Launcher 1.0  ·  Right Shift opens the Abyss menu in game (Fabric 1.21.11)."),
                 Theme.S(110), Theme.S(66));
             line.FontSize = 10;
             line.Width = w - Theme.S(132);
-            var note = about.Put<Caption>(new Caption(
+            var note = about.Put(new Caption(
                 "Mods, packs and icons come from Modrinth (modrinth.com). Inter font under the SIL Open Font License."),
                 Theme.S(110), Theme.S(94));
             note.FontSize = 9.5f;
@@ -278,7 +278,7 @@ namespace AbyssLauncher
             var card = new Card();
             card.SetBounds(x, y, w, h);
             parent.Controls.Add(card);
-            var l = card.Put<Heading>(new Heading(title, 12.5f), Theme.S(22), Theme.S(14));
+            var l = card.Put(new Heading(title, 12.5f), Theme.S(22), Theme.S(14));
             l.Width = w - Theme.S(44);
             // This moves y past the card plus a gap, so the next section stacks below it.
             y += h + Theme.S(16);
