@@ -482,15 +482,15 @@ namespace AbyssLauncher
         {
             // f runs from 0 to 256. At f = 0 the result is p, and at f = 256 it is q. For example,
             // f = 64 gives three quarters of p and one quarter of q.
-            uint ig = 256 - f;
+            uint inv = 256 - f;
             // Red and blue are blended together in one multiply: masking with 0x00FF00FF leaves
             // each channel eight bits of headroom, so f and 256 - f (both at most 256) never carry
             // one channel into the other.
-            uint b = ((p & 0x00FF00FFu) * ig + (q & 0x00FF00FFu) * f >> 8) & 0x00FF00FFu;
+            uint b = ((p & 0x00FF00FFu) * inv + (q & 0x00FF00FFu) * f >> 8) & 0x00FF00FFu;
             // Alpha and green are shifted down first, so the product lands back in the high byte
             // of each 16-bit half and the mask keeps it there with no shift back. Because the
             // pixels are premultiplied, the channels blend independently.
-            uint a = ((p >> 8 & 0x00FF00FFu) * ig + (q >> 8 & 0x00FF00FFu) * f) & 0xFF00FF00u;
+            uint a = ((p >> 8 & 0x00FF00FFu) * inv + (q >> 8 & 0x00FF00FFu) * f) & 0xFF00FF00u;
             return a | b;
         }
 
